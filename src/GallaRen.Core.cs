@@ -143,7 +143,7 @@ namespace GallaRen.Core
             BlockedDomains = Strings(web["blocked_domains"]).ToHashSet();
             AllowedDomains = Strings(web["allowed_domains"]).ToHashSet();
             Keywords = Strings(web["blocked_keywords"]).ToList();
-            SafeSearch = (bool?)web["safe_search"] ?? false;
+            SafeSearch = web["safe_search"] is JsonValue sv && sv.TryGetValue(out bool sb) && sb;
             var rewrites = web["safe_search_rewrites"] as JsonObject ?? new JsonObject();
             SafeSearchRewrites = rewrites.ToDictionary(kv => kv.Key, kv => (string?)Str(kv.Value) ?? "");
             var upstream = Strings(web["upstream_dns"]).ToList();
