@@ -19,7 +19,7 @@ public sealed class ApiClient
     private string? _token;
     private readonly string _base;
 
-    public ApiClient(string server, string token) { _token = token; _base = server.TrimEnd('/') + "/api/v1"; }
+    public ApiClient(string server, string? token) { _token = token; _base = server.TrimEnd('/') + "/api/v1"; }
 
     // ---------- calls ----------
 
