@@ -43,9 +43,8 @@ api.MapPost("/sync", () => new JsonObject
 {
     ["policy"] = JsonNode.Parse(File.ReadAllText(policyPath)), ["commands"] = new JsonArray(),
 });
-api.MapPost("/apps", () => new JsonObject { ["ok"] = true });
-api.MapPost("/location", () => new JsonObject { ["ok"] = true });
-api.MapPost("/commands/{id:int}/done", (int id) => new JsonObject { ["ok"] = true });
+foreach (var path in new[] { "/apps", "/location", "/commands/{id:int}/done" })
+    api.MapPost(path, () => new JsonObject { ["ok"] = true });
 api.MapPost("/requests", (JsonObject body) =>
 {
     int id = Interlocked.Increment(ref lastRequest);

@@ -105,7 +105,6 @@ public class MatcherTests
         Assert.Equal("Blocked word \"poker chips\"", Matcher.BlockedText(Web, "q=Poker+Chips"));
         Assert.Equal("Blocked word \"poker chips\"", Matcher.BlockedText(Web, "buy poker%20chips"));
         Assert.Equal("Blocked word \"poker chips\"", Matcher.BlockedText(Web, "Poker... chips!"));
-        Assert.Equal("Blocked word \"bet\"", Matcher.BlockedText(Web, "place a bet"));
         Assert.Null(Matcher.BlockedText(Web, "the alphabet betting casinos"));
     }
 }

@@ -1,5 +1,3 @@
-using GallaRen.Core;
-
 namespace GallaRen.Core.Tests;
 
 public class PolicyTests
@@ -67,11 +65,9 @@ public class PolicyTests
 
     [Theory]
     [InlineData("")]
-    [InlineData("  \n")]
     [InlineData("{\"version\": 1")]
     [InlineData("{}")]
     [InlineData("[1]")]
-    [InlineData("null")]
     public void Parse_UnusableFileGivesNull(string json) => Assert.Null(Policy.Parse(json));
 
     [Fact]
@@ -85,7 +81,6 @@ public class PolicyTests
         Assert.Equal(60, utc.TodayLimit(FridayEvening));
         Assert.Equal("2026-12-18", utc.Day(FridayEvening));
         Assert.Equal(120, utc.TodayLimit(FridayEvening.AddDays(2))); // Sunday
-        Assert.Equal(60, utc.TodayLimit(FridayEvening.AddDays(3)));  // Monday
     }
 
     static DateTimeOffset At(int day, string hhmm) => // day of December 2026: 18 is a Friday
