@@ -116,16 +116,16 @@ namespace GallaRen.Core
         public Policy(JsonObject j)
         {
             Raw = j;
-            Version = (int?)Int(j["version"]) ?? 0;
+            Version = Int(j["version"]) ?? 0;
             var child = j["child"] as JsonObject;
-            ChildName = (string?)Str(child?["name"]) ?? "";
-            Zone = FindZone((string?)Str(child?["timezone"]));
+            ChildName = Str(child?["name"]) ?? "";
+            Zone = FindZone(Str(child?["timezone"]));
 
             var time = j["time"] as JsonObject ?? new JsonObject();
-            WeekdayLimit = (int?)Int(time["weekday_limit"]);
-            WeekendLimit = (int?)Int(time["weekend_limit"]);
-            BonusToday = (int?)Int(time["bonus_minutes_today"]) ?? 0;
-            UsedOtherDevices = (int?)Int(time["used_other_devices_today"]) ?? 0;
+            WeekdayLimit = Int(time["weekday_limit"]);
+            WeekendLimit = Int(time["weekend_limit"]);
+            BonusToday = Int(time["bonus_minutes_today"]) ?? 0;
+            UsedOtherDevices = Int(time["used_other_devices_today"]) ?? 0;
             AppLimits = IntMap(time["app_limits"], lower: true);
             AppBonus = IntMap(time["app_bonus_today"], lower: true);
 
@@ -145,10 +145,10 @@ namespace GallaRen.Core
             Keywords = Strings(web["blocked_keywords"]).ToList();
             SafeSearch = web["safe_search"] is JsonValue sv && sv.TryGetValue(out bool sb) && sb;
             var rewrites = web["safe_search_rewrites"] as JsonObject ?? new JsonObject();
-            SafeSearchRewrites = rewrites.ToDictionary(kv => kv.Key, kv => (string?)Str(kv.Value) ?? "");
+            SafeSearchRewrites = rewrites.ToDictionary(kv => kv.Key, kv => Str(kv.Value) ?? "");
             var upstream = Strings(web["upstream_dns"]).ToList();
             UpstreamDns = upstream.Count > 0 ? upstream : [ "1.1.1.2", "1.0.0.2" ]; // Cloudflare Family
-            SyncSeconds = Math.Clamp((int?)Int(j["sync_seconds"]) ?? 60, 15, 900);
+            SyncSeconds = Math.Clamp(Int(j["sync_seconds"]) ?? 60, 15, 900);
             RescanApps = j["rescan_apps"] is JsonValue rv && rv.TryGetValue(out bool rb) && rb;
         }
 
@@ -211,7 +211,7 @@ namespace GallaRen.Core
         {
             var d = n as JsonObject ?? new JsonObject();
             return d.ToDictionary(kv => lower ? kv.Key.ToLowerInvariant() : kv.Key,
-                kv => (int?)Int(kv.Value) ?? 0);
+                kv => Int(kv.Value) ?? 0);
         }
     }
 
