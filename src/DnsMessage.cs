@@ -50,7 +50,7 @@ public static class DnsMessage
         foreach (var ip in v4)
         {
             o.AddRange([0xC0, 0x0C,       // name: pointer to the question
-                        0, 1, 0, 1,       // type A, class IN
+                        0, TypeA, 0, 1,   // type A, class IN
                         (byte)(ttl >> 24), (byte)(ttl >> 16), (byte)(ttl >> 8), (byte)ttl,
                         0, 4]);
             o.AddRange(ip.GetAddressBytes());
@@ -66,7 +66,7 @@ public static class DnsMessage
             0, 1, 0, 0, 0, 0, 0, 0 }; // QDCOUNT=1
         foreach (var l in name.Split('.', StringSplitOptions.RemoveEmptyEntries))
         { o.Add((byte)l.Length); o.AddRange(Encoding.ASCII.GetBytes(l)); }
-        o.AddRange([0, 0, 1, 0, 1]); // root, QTYPE=A, QCLASS=IN
+        o.AddRange([0, 0, TypeA, 0, 1]); // root, QTYPE=A, QCLASS=IN
         return [.. o];
     }
 
