@@ -16,7 +16,7 @@ namespace GallaRen.Core
         /// <summary>Whether `local` falls inside this window. Pure, so it's testable.</summary>
         public bool Covers(DateTimeOffset local)
         {
-            bool On(int h) => Days.Contains((char)('0' + h)); // 0=Mon..6=Sun
+            bool On(int weekday) => Days.Contains((char)('0' + weekday)); // 0=Mon..6=Sun
             string now = local.ToString("HH:mm");
             int day = ((int)local.DayOfWeek + 6) % 7;         // 0=Mon..6=Sun
             int prev = (day + 6) % 7;
@@ -224,13 +224,13 @@ namespace GallaRen.Core
         /// <summary>A downtime window (bedtime, homework) is on.</summary>
         Downtime,
 
-        /// <summary>This specific app is off for today: its own daily allowance plus today's top-up are used up.</summary>
+        /// <summary>This app is on the policy's block list.</summary>
         App,
 
         /// <summary>The device time limit is used up: weekday or weekend allowance plus bonuses.</summary>
         Time,
 
-        /// <summary>The app is allowed under the device-wide rules but is inside a per-app downtime window.</summary>
+        /// <summary>This specific app is off for today: its own daily allowance plus today's top-up are used up.</summary>
         AppTime,
 
         /// <summary>A site outside the allow list (or on the block list) in the browser.</summary>
